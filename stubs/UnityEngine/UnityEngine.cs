@@ -9,14 +9,15 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum StackTraceLogType { None, ScriptOnly, Full }
+    // The used members, with the engine's numbers.
+    public enum LogType { Error = 0, Warning = 2, Log = 3 }
+    public enum StackTraceLogType { None, ScriptOnly }
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None }
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
