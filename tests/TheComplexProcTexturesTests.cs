@@ -14,10 +14,12 @@ public class TheComplexProcTexturesTests
         return (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value));
     }
 
+    static string CacheFile(string name) => Path.Combine(Paths.CachePath, "NorteTo", "TheComplex", name);
+
     // The cache files are written in the background.
     static byte[] WaitForFile(string name, Func<byte[], bool>? written = null)
     {
-        var path = Path.Combine(Paths.CachePath, "NorteTo", "TheComplex", name);
+        var path = CacheFile(name);
         for (var until = DateTime.Now.AddSeconds(10); ; Thread.Sleep(20))
         {
             try { var bytes = File.ReadAllBytes(path); if (written?.Invoke(bytes) ?? true) return bytes; } catch (IOException) { }
@@ -57,7 +59,7 @@ public class TheComplexProcTexturesTests
 
         foreach (var bad in new[] { otherVersion, good[..(good.Length / 2)], twoTextures })
         {
-            File.WriteAllBytes(Path.Combine(Paths.CachePath, "NorteTo", "TheComplex", "GrimeTextures.Make_7_8.bin"), bad);
+            File.WriteAllBytes(CacheFile("GrimeTextures.Make_7_8.bin"), bad);
             var generated = Counters().Generated;
             GrimeTextures.Make(7, 8);
             Assert.Equal(generated + 1, Counters().Generated);
