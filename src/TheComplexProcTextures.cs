@@ -126,9 +126,9 @@ internal sealed class TheComplexProcTextures : Feature
             // While a generator runs uncached, keep the textures it creates readable so GenPostfix can save
             // their pixels; GenFinalizer makes them non-readable once the generator is done.
             var apply = AccessTools.Method(typeof(Texture2D), nameof(Texture2D.Apply), new[] { typeof(bool), typeof(bool) });
-            // Priority 800 runs this prefix ahead of lower-priority prefixes on Apply.
+            // Priority.First runs this prefix ahead of lower-priority prefixes on Apply.
             Plugin.Harmony.Patch(apply,
-                prefix: new HarmonyMethod(typeof(TheComplexProcTextures), nameof(ApplyPrefix)) { priority = 800 });
+                prefix: new HarmonyMethod(typeof(TheComplexProcTextures), nameof(ApplyPrefix)) { priority = Priority.First });
 
             Plugin.Log.LogInfo($"TheComplexProcTextures: caching {patched} texture generators");
         }
