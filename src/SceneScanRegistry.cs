@@ -181,9 +181,9 @@ internal sealed class SceneScanRegistry : Feature {
         // a real scan before it serves anything.
         var tr = new Tracked { Type = type, ValidateLeft = Math.Max(1, _validate.Value) };
         // Seeding includes inactive objects so ones whose Awake already ran stay known while
-        // inactive; the bool cast drops destroyed objects.
+        // inactive; the bool conversion drops destroyed objects.
         foreach (var o in NativeScan(type, true))
-            if (o is Component c && (UnityEngine.Object)c) tr.Items[c.GetInstanceID()] = c;
+            if (o is Component c && c) tr.Items[c.GetInstanceID()] = c;
         TrackedTypes[type] = tr;
         _trackedList = TrackedTypes.Values.ToArray();
         Plugin.Log.LogInfo($"SceneScanRegistry: tracking {type.FullName} (hooked {awake.DeclaringType?.Name}.Awake, {tr.Items.Count} live)");
