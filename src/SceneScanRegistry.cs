@@ -55,12 +55,12 @@ internal sealed class SceneScanRegistry : Feature {
         _configured = new HashSet<string>(_types.Value.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0));
 
         var h = Plugin.Harmony;
-        var typeScan = AccessTools.Method(typeof(UnityEngine.Object), nameof(UnityEngine.Object.FindObjectsOfType), new[] { typeof(Type), typeof(bool) });
-        var typeScan2 = AccessTools.Method(typeof(UnityEngine.Object), nameof(UnityEngine.Object.FindObjectsByType), new[] { typeof(Type), typeof(FindObjectsInactive), typeof(FindObjectsSortMode) });
+        var findObjectsOfType = AccessTools.Method(typeof(UnityEngine.Object), nameof(UnityEngine.Object.FindObjectsOfType), new[] { typeof(Type), typeof(bool) });
+        var findObjectsByType = AccessTools.Method(typeof(UnityEngine.Object), nameof(UnityEngine.Object.FindObjectsByType), new[] { typeof(Type), typeof(FindObjectsInactive), typeof(FindObjectsSortMode) });
         // LowerThanNormal lets other prefixes on these methods run first; if one skips the
         // original, __runOriginal is false and these do nothing.
-        h.Patch(typeScan, prefix: new HarmonyMethod(typeof(SceneScanRegistry), nameof(FindObjectsOfTypePrefix)) { priority = Priority.LowerThanNormal });
-        h.Patch(typeScan2, prefix: new HarmonyMethod(typeof(SceneScanRegistry), nameof(FindObjectsByTypePrefix)) { priority = Priority.LowerThanNormal });
+        h.Patch(findObjectsOfType, prefix: new HarmonyMethod(typeof(SceneScanRegistry), nameof(FindObjectsOfTypePrefix)) { priority = Priority.LowerThanNormal });
+        h.Patch(findObjectsByType, prefix: new HarmonyMethod(typeof(SceneScanRegistry), nameof(FindObjectsByTypePrefix)) { priority = Priority.LowerThanNormal });
 
         // Every tracked type, even one already validated, goes back to real scans for
         // ValidateScans calls after each scene load; disabled types never reach the check.
