@@ -15,7 +15,7 @@ using UnityEngine.SceneManagement;
 
 namespace NorteTo;
 
-[BepInPlugin("calmebex.optimizations", "NorteTo", "1.0.0")]
+[BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
 public class Plugin : BaseUnityPlugin {
     /// <summary>
     /// Assigned at the very start of Awake, before any feature is bound, because features log and
@@ -32,7 +32,7 @@ public class Plugin : BaseUnityPlugin {
     void Awake() {
         Log = Logger;
         Cfg = Config;
-        Harmony = new Harmony("calmebex.optimizations");
+        Harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
 
         VerboseLogging = Config.Bind("General", "VerboseLogging", false,
             "Log what each optimization does (for troubleshooting).");
